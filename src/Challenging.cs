@@ -177,7 +177,7 @@ public class Challenging : MonoBehaviour
             totalScore_P2 += score_P2[j];
 
         //See who won the match
-        if (GameplayManager.Instance.Winner_Challenge == GameplayManager.Player.None)
+        if (GameplayManager.Instance.Winner_Challenge == GameplayManager.Player.TBD)
         {
             // Equal totals go to Player Two, e.g. 3.10 against 3.10.
             DisplayWinner(totalScore_P1 < totalScore_P2 ? GameplayManager.Player.One : GameplayManager.Player.Two);

@@ -107,6 +107,9 @@ public class GameplayManager : MonoBehaviour
 
     public void SetPlayerOneStatus(int value) => P1 = (PlayerStatus)value;
     public void SetPlayerTwoStatus(int value) => P2 = (PlayerStatus)value;
+    public void SetPlayerOneStatus(PlayerStatus value) => P1 = value;
+    public void SetPlayerTwoStatus(PlayerStatus value) => P2 = value;
+    public void SetAllPlayersStatus(PlayerStatus value) => P2 = P1 = value;
     public void SetAllPlayersStatus(int value)
     {
         // Assigns P1 first, then P2, so each setter's side effects run in that order.

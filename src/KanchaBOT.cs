@@ -25,7 +25,7 @@ public class KanchaBOT : MonoBehaviour {
                 // Kept so that the Turned status can stop this timer before it fires a skip.
                 coroutine_P1 = StartCoroutine(BeginTimer());
                 UIAssets.UI.WriteMessage("Your Turn");
-            } else if (_p1 == PlayerStatus.Turned) {
+            } else if (_p1 == PlayerStatus.Waiting) {
                 if (coroutine_P1 != null) {
                     StopCoroutine(coroutine_P1);
                 }
@@ -49,7 +49,7 @@ public class KanchaBOT : MonoBehaviour {
                     coroutine_BOT = StartCoroutine(BOTPlay_Challenge());
                 }
                 UIAssets.UI.WriteMessage("BOT's Turn");
-            } else if (_bot == PlayerStatus.Turned) {
+            } else if (_bot == PlayerStatus.Waiting) {
                 if (coroutine_BOT != null) {
                     StopCoroutine(coroutine_BOT);
                 }

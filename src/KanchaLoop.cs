@@ -99,7 +99,7 @@ public class KanchaLoop : MonoBehaviour
 
                     marbleOnTargetPractice.OnLaunch += () =>
                     {
-                        GM.SetAllPlayersStatus(PlayerStatus.Idle);
+                        GM.SetAllPlayersStatus(PlayerStatus.Waiting);
                     };
                     marbleOnTargetPractice.OnTargetHit += OnTargetHit;
                     marbleOnTargetPractice.OnTargetMiss += OnTargetMiss;
@@ -124,13 +124,13 @@ public class KanchaLoop : MonoBehaviour
 
             if (value % 2 == 0)
             {
-                GM.SetPlayerOneStatus(winnerPlayers4_4 ? PlayerStatus.Playing : PlayerStatus.Idle);
-                GM.SetPlayerTwoStatus(winnerPlayers4_4 ? PlayerStatus.Idle : PlayerStatus.Playing);
+                GM.SetPlayerOneStatus(winnerPlayers4_4 ? PlayerStatus.Playing : PlayerStatus.Waiting);
+                GM.SetPlayerTwoStatus(winnerPlayers4_4 ? PlayerStatus.Waiting : PlayerStatus.Playing);
             }
             else
             {
-                GM.SetPlayerOneStatus(winnerPlayers4_4 ? PlayerStatus.Idle : PlayerStatus.Playing);
-                GM.SetPlayerTwoStatus(winnerPlayers4_4 ? PlayerStatus.Playing : PlayerStatus.Idle);
+                GM.SetPlayerOneStatus(winnerPlayers4_4 ? PlayerStatus.Waiting : PlayerStatus.Playing);
+                GM.SetPlayerTwoStatus(winnerPlayers4_4 ? PlayerStatus.Playing : PlayerStatus.Waiting);
             }
 
             // Setting the round also drives the phase switch, so player statuses must be set
@@ -180,7 +180,7 @@ public class KanchaLoop : MonoBehaviour
         arrow.SetActive(false);
 
         OnStart.Invoke();
-        GM.SetAllPlayersStatus(PlayerStatus.Idle);
+        GM.SetAllPlayersStatus(PlayerStatus.Waiting);
         yield return new WaitForSeconds(firstDelay);
 
         GM.OnTurnSkip.AddListener(OnTurnSkipped);
@@ -258,7 +258,7 @@ public class KanchaLoop : MonoBehaviour
     {
         GameWinner = marblesOwner;
 
-        GM.SetAllPlayersStatus(PlayerStatus.Idle);
+        GM.SetAllPlayersStatus(PlayerStatus.Waiting);
         GM.Vibrate();
 
         UIAssets.UI.WriteMessage("It's a HIT!");
@@ -295,7 +295,7 @@ public class KanchaLoop : MonoBehaviour
         }
         else if (SessionStatusInt == 0) // this is executed to handle flocking/flock throwing phase. All players must Idle, but their statuses get updated during OnTurnSkipped() 
         {
-            GM.SetAllPlayersStatus(PlayerStatus.Idle);
+            GM.SetAllPlayersStatus(PlayerStatus.Waiting);
             // This flag makes the next turn advance the round by 3 instead of 1, which lands back
             // on the throw phase for the other player.
             isTurnSkippedWhenOnFlock = true;
@@ -323,7 +323,7 @@ public class KanchaLoop : MonoBehaviour
         // Record the current player before statuses go Idle; OnPocket credits pocketed marbles to
         // this owner.
         previousTurnOwner = GM.P1 == PlayerStatus.Playing ? GameplayManager.Player.One : GameplayManager.Player.Two;
-        GM.SetAllPlayersStatus(PlayerStatus.Idle);
+        GM.SetAllPlayersStatus(PlayerStatus.Waiting);
 
         if (disownedMarbles.Count == 0)
         {
@@ -346,7 +346,7 @@ public class KanchaLoop : MonoBehaviour
     IEnumerator TurnExecutionCoroutine(float time) // when any of the players has targeted some marble to throw other at
     {
         previousTurnOwner = GM.P1 == PlayerStatus.Playing ? GameplayManager.Player.One : GameplayManager.Player.Two;
-        GM.SetAllPlayersStatus(PlayerStatus.Idle);
+        GM.SetAllPlayersStatus(PlayerStatus.Waiting);
 
         if (disownedMarbles.Count == 0)
         {
@@ -392,7 +392,7 @@ public class KanchaLoop : MonoBehaviour
     public void SetResults()
     {
         // With no hit recorded, the higher pocket count wins, and a tie goes to Player 2.
-        if (GameWinner == GameplayManager.Player.None) GameWinner = marbles_P1.Count > marbles_P2.Count ? GameplayManager.Player.One : GameplayManager.Player.Two; // executes when no one pocketed the target in this case last game challenge
+        if (GameWinner == GameplayManager.Player.TBD) GameWinner = marbles_P1.Count > marbles_P2.Count ? GameplayManager.Player.One : GameplayManager.Player.Two; // executes when no one pocketed the target in this case last game challenge
 
         if (GameWinner == GameplayManager.Player.One)
         {

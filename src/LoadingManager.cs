@@ -45,7 +45,7 @@ public class LoadingManager : Singleton<LoadingManager>
                 // Unscaled time keeps loading moving while the game is paused.
                 this.loadingTime += Time.unscaledDeltaTime;
                 if (loadingBar)
-                    loadingBar.value = Utils.Rescale(startA: 0.0f, endA: maximumLoadingTime, startB: loadingBar.minValue, endB: loadingBar.maxValue, x: this.loadingTime);
+                    loadingBar.value = Utils.Rescale(old_min: 0.0f, old_max: maximumLoadingTime, new_min: loadingBar.minValue, new_max: loadingBar.maxValue, old_value: this.loadingTime);
             }
             yield return null;
         }
