@@ -58,8 +58,8 @@ static class GameServer
             case "join":
                 if (client.Room != null) { Fail(client, "joinFailed", NotAllowed, "Operation not allowed in current state"); break; }
                 if (!rooms.TryGetValue(Key((string)m["ver"], (string)m["name"]), out var room)) Fail(client, "joinFailed", GameDoesNotExist, "Game does not exist");
-                else if (room.IsFull) Fail(client, "joinFailed", GameFull, "Game full");
                 else if (!room.Open) Fail(client, "joinFailed", GameClosed, "Game closed");
+                else if (room.IsFull) Fail(client, "joinFailed", GameFull, "Game full");
                 else Join(client, room, false);
                 break;
             case "random":

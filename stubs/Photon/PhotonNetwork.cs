@@ -183,7 +183,7 @@ namespace Photon.Pun
 
         internal static PhotonView FindView(int id)
         {
-            if (id <= 0) return null;
+            if (id <= 0 || destroyedViews.Contains(id)) return null;
             if (views.TryGetValue(id, out var known) && known != null && known.ViewID == id) return known;
             foreach (var go in Engine.SceneObjects)
                 foreach (var v in go.GetComponents<PhotonView>())
@@ -347,7 +347,7 @@ namespace Photon.Pun
             if (!m.TryGetProperty("view", out var viewProperty)) return true;
             int id = viewProperty.GetInt32();
             var view = FindView(id);
-            if (view == null) return destroyedViews.Contains(id) || from.Closed;
+            if (view == null) return destroyedViews.Contains(id) || from.Closed; // dropped, or wait for it
             if (m.GetProperty("t").GetString() == "destroy")
             {
                 foreach (var v in view.GetComponentsInChildren<PhotonView>(true)) destroyedViews.Add(v.ViewID);
