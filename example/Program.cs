@@ -151,11 +151,13 @@ static class Program
                 break;
             }
             case "look":
-                foreach (var m in UnityEngine.Object.FindObjectsOfType<Marble>())
+                var marbles = UnityEngine.Object.FindObjectsOfType<Marble>();
+                Console.WriteLine($"Marbles: {marbles.Length}");
+                foreach (var m in marbles)
                 {
                     var p = m.transform.position;
                     var s = Camera.main ? Camera.main.WorldToScreenPoint(p) : Vector3.zero;
-                    Console.WriteLine($"Marble {m.name} at {p} on screen ({s.x:0}, {s.y:0})");
+                    Console.WriteLine($"Marble {m.name} at {p} on screen ({s.x:0}, {s.y:0}){(m.CompareTag("Untagged") ? "" : " " + m.tag)}");
                 }
                 break;
             default:

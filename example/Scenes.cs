@@ -269,8 +269,8 @@ static class Scenes
         var hole = pocket.AddComponent<BoxCollider>();
         hole.isTrigger = true; hole.size = new Vector3(0.5f, 0.3f, 0.5f);
         Add<Hole>(pocket);
-        var challengeSpawn = Obj("ChallengeSpawn", null, new Vector3(0, 0.1f, 0)).transform;
-        var loopSpawn = Obj("LoopSpawn", null, new Vector3(0, 0.1f, -5f)).transform;
+        var challengeSpawn = Obj("ChallengeSpawn", null, new Vector3(0, 0.6f, 0)).transform;
+        var loopSpawn = Obj("LoopSpawn", null, new Vector3(0, 0.6f, -5f)).transform;
         challengeSpawn.rotation = loopSpawn.rotation = Quaternion.Euler(0, 180, 0);
         var holder = Obj("Marbles").transform;
         var line = Obj("Trajectory").AddComponent<LineRenderer>();

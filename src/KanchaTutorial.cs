@@ -190,6 +190,7 @@ public class KanchaTutorial : MonoBehaviour
         practiceMarble.SetMarbleActive(true);
 
         practiceMarble.transform.position = spawn_Loop.position;
+        practiceMarble.self.Rigidbody.velocity = Vector3.zero;
         // Chained assignment sets all four to true: the collider becomes a trigger and the marble
         // is marked for practice and reset.
         practiceMarble.self.Collider.isTrigger = practiceMarble.MarkAsPractice = practiceMarble.LastReset = practiceMarble.Enable = true;
