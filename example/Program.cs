@@ -16,7 +16,7 @@ using UnityEngine.UI;
 static class Program
 {
     const double FrameSeconds = 1.0 / 60.0;
-    static readonly Dictionary<UnityEngine.Object, string> shown = new();
+    static readonly Dictionary<UnityEngine.Object, string> shown = new(), heard = new();
 
     static int Main(string[] args)
     {
@@ -53,7 +53,7 @@ static class Program
         return 0;
     }
 
-    /// <summary>Prints each text on screen when it appears or changes, and each slider's value.</summary>
+    /// <summary>Prints each text on screen when it appears or changes, each slider's value and each sound's volume.</summary>
     static void Screen()
     {
         var visible = new HashSet<UnityEngine.Object>();
@@ -74,6 +74,13 @@ static class Program
             Console.WriteLine($"{s.name}: {value}");
         }
         foreach (var gone in shown.Keys.Where(k => !visible.Contains(k)).ToArray()) shown.Remove(gone);
+        // The speakers: a sound source's volume, when it changes.
+        foreach (var a in UnityEngine.Object.FindObjectsOfType<AudioSource>())
+        {
+            var volume = a.volume.ToString("0.00");
+            if (heard.TryGetValue(a, out var before) && before != volume) Console.WriteLine($"{a.name} volume: {volume}");
+            heard[a] = volume;
+        }
     }
 
     static IEnumerable<string> VisibleTexts() =>

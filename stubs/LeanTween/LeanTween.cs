@@ -2,6 +2,7 @@
 // and alpha that advance every frame with scaled time, with an ease and a delay.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public enum LeanTweenType
@@ -63,10 +64,11 @@ public static class LeanTween
         return d;
     }
 
-    /// <summary>Advances every tween by the frame's scaled time; the engine calls it once a frame.</summary>
+    /// <summary>Advances every tween by the frame's scaled time, newest first, so of two tweens on one value
+    /// the older one has the last word until it ends; the engine calls it once a frame.</summary>
     internal static void Update()
     {
-        foreach (var d in tweens.ToArray())
+        foreach (var d in Enumerable.Reverse(tweens.ToArray()))
         {
             if (!d.target) { tweens.Remove(d); continue; }
             d.elapsed += Time.deltaTime;
