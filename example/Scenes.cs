@@ -333,6 +333,7 @@ static class Scenes
         loop.OnTargetPractice.AddPersistentListener(() => camera.MoveTo1(loopView));
         loop.OnEnd.AddPersistentListener(loop.SetResults);
         loop.OnEnd.AddPersistentListener(board.Enable);
+        loop.OnEnd.AddPersistentListener(() => loop.gameObject.SetActive(false));
 
         // Bot: the player against the computer.
         var botSizes = Popup("SizePopup", bot);
@@ -343,11 +344,11 @@ static class Scenes
             ("boundary_Challenge", boundary), ("boundary_Loop", loopBoundary), ("holeTransform", pocket.transform),
             ("distanceText", distanceText), ("bettingPopup", botSizes.gameObject), ("validMarbleSkins", skins), ("cam", cam),
             ("arrowIndicator", arrowIndicator), ("scoreCount_P1", score[0]), ("scoreCount_BOT", score[1]),
-            ("turnInterval", 1.5f), ("turnDuration", 10f), ("maxTurnTime", 4f), ("trajectory", trajectory),
-            ("challengeMin", new Vector3(-0.3f, 0, -4.0f)), ("challengeMax", new Vector3(0.3f, 0, -4.7f)),
-            ("flockMin", new Vector3(-0.2f, 0, -4.7f)), ("flockMax", new Vector3(0.2f, 0, -5.3f)),
+            ("turnInterval", 2.5f), ("turnDuration", 10f), ("maxTurnTime", 4f), ("trajectory", trajectory),
+            ("challengeMin", new Vector3(-0.3f, 0, -3.6f)), ("challengeMax", new Vector3(0.3f, 0, -4.3f)),
+            ("flockMin", new Vector3(-0.2f, 0, -4.0f)), ("flockMax", new Vector3(0.2f, 0, -4.6f)),
             ("gameplay_Target", targetView), ("practiceMarble", botPractice), ("marbleMask", (LayerMask)(1 << Marbles)),
-            ("powerMin", 1.5f), ("powerMax", 2.2f));
+            ("powerMin", 0.8f), ("powerMax", 1.6f));
         foreach (var size in new[] { 4, 6, 8 }) Button($"Size{size}", botSizes.transform, () => kb.SelectFlockSize(size));
         kb.OnStart.AddPersistentListener(() => camera.SetTransform(challengeView));
         kb.OnEnd_Challenge.AddPersistentListener(kb.CalculateWinner_Challenge);

@@ -83,6 +83,7 @@ public class Challenging : MonoBehaviour
     }
     private void OnDisable()
     {
+        CancelInvoke();
         GameplayManager.Instance.OnTurnSkip.RemoveListener(OnTurnSkipInChallenge);
         GameplayManager.Instance.OnTurnSkip.RemoveListener(OnTurnExecute);
 

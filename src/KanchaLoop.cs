@@ -226,10 +226,6 @@ public class KanchaLoop : MonoBehaviour
     {
         disownedMarbles.Remove(context);
 
-        // The end event fires as soon as the last unclaimed marble is pocketed, before the score
-        // for that marble is shown.
-        if (disownedMarbles.Count == 0) OnEnd.Invoke();
-
         // Score goes to whoever played the turn that just ended, recorded in previousTurnOwner
         // before statuses were cleared.
         if (previousTurnOwner == GameplayManager.Player.One)
@@ -250,6 +246,9 @@ public class KanchaLoop : MonoBehaviour
             marbles_P2.Add(context); // add marble to P2
             scoreP2.text = marbles_P2.Count + " x";  // set text to show the amount of marbles P2 have
         }
+
+        // The end event fires once the last unclaimed marble is pocketed and scored.
+        if (disownedMarbles.Count == 0) OnEnd.Invoke();
 
         context.gameObject.SetActive(false);
     }

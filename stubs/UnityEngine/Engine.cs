@@ -135,6 +135,7 @@ namespace UnityEngine
 
         internal static void Schedule(MonoBehaviour target, string method, float delay) =>
             invokes.Add((target, method, Time.time + delay));
+        internal static void Unschedule(MonoBehaviour target) => invokes.RemoveAll(i => i.target == target);
 
         // ---------------------------------------------------------------- destroy and clone
 

@@ -189,6 +189,7 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
         public void StopAllCoroutines() { foreach (var c in coroutines) c.done = true; coroutines.Clear(); }
         public void Invoke(string methodName, float time) => Engine.Schedule(this, methodName, time);
+        public void CancelInvoke() => Engine.Unschedule(this);
         public static void print(object message) => Debug.Log(message);
     }
 
