@@ -229,6 +229,8 @@ public class KanchaBOT : MonoBehaviour {
             // the game on score.
             if (currentFlockSize <= 0) {
                 Vibrate();
+                // Stops the pending turn, timers and bot routines, so no round starts after the end.
+                StopAllCoroutines();
                 StartCoroutine(SetWinner(Contestant.TBD));
             }
         }
