@@ -123,9 +123,11 @@ static class Program
             case "tap":
             {
                 var name = words.Length > 1 ? words[1] : "";
-                var go = Find(name, true);
-                if (!go || !Camera.main) { Console.WriteLine($"No active {name}"); yield break; }
-                var from = Camera.main.WorldToScreenPoint(go.transform.position);
+                var at = name.Split(',');   // NAME, or a screen point X,Y (as `look` prints)
+                var go = at.Length == 2 ? null : Find(name, true);
+                if (at.Length != 2 && !go || !Camera.main) { Console.WriteLine($"No active {name}"); yield break; }
+                var from = at.Length == 2 ? new Vector3(float.Parse(at[0], CultureInfo.InvariantCulture), float.Parse(at[1], CultureInfo.InvariantCulture), 0)
+                    : Camera.main.WorldToScreenPoint(go.transform.position);
                 from.z = 0;
                 Engine.SetPointer(from, true);
                 yield return true;

@@ -500,6 +500,7 @@ public class KanchaOnline : MonoBehaviourPunCallbacks
         if (winner == Contestant.TBD) 
             winner = score_P1 > score_P2 ?
             Contestant.One : Contestant.Two;
+        gameWinner = winner;
 
         UIAssets.UI.Board.SetActive(true);
 
