@@ -22,8 +22,7 @@ namespace UnityEngine
     }
     public class TrailRenderer : Renderer
     {
-        public int Clears { get; private set; }
-        public void Clear() => Clears++;
+        public void Clear() { }
     }
 
     public class AudioBehaviour : Behaviour { }

@@ -54,11 +54,10 @@ namespace UnityEngine
         public static string version => "1.0";
     }
 
-    /// <summary>The device's vibration: counted, as there is no device here.</summary>
+    /// <summary>The device's vibration: told on the output, as there is no device here.</summary>
     public class Handheld
     {
-        public static int Vibrations { get; private set; }
-        public static void Vibrate() { Vibrations++; Debug.Output("(the device vibrates)"); }
+        public static void Vibrate() => Debug.Output("(the device vibrates)");
     }
 
     public class YieldInstruction { }
