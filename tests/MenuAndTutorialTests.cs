@@ -56,4 +56,26 @@ public class MenuAndTutorialTests
         game.Expect("^WinnerText: You are ready to play!$");
         game.AssertNoException();
     }
+
+    [Fact]
+    public void ADragShorterThanTheMinimumLaunchesNeitherTheMarbleNorTheFlock()
+    {
+        using var game = new Game();
+        game.Send("click Tutorial");
+        game.Expect("^Message: Drag the Marble$");
+        game.Send("drag Marble(Clone) 200 -20", "wait 1");
+        game.Expect("^Message: Release to Throw");
+        game.Expect("^Message: Drag the Marble$");
+        Assert.Equal((0f, 0.6f, 0f), game.Look().Select(m => (m.x, m.y, m.z)).Single());
+        game.Send("drag Marble(Clone) 0 -200");
+        game.Expect(@"^Message: Nice!");
+        game.Send("wait 4", "click Size4");
+        game.Expect("^Message: Aim For The Hole$");
+        game.Send("wait 1", "drag Marble(Clone) -100 -25", "wait 2");
+        game.Look();
+        Assert.DoesNotContain("Hover finger", game.Output);
+        game.Send("drag Marble(Clone) 0 -260");
+        game.Expect("^Message: Hover finger over any marble to assign a Target$");
+        game.AssertNoException();
+    }
 }
