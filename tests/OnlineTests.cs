@@ -29,6 +29,14 @@ public class OnlineTests
         return (one, two);
     }
 
+    /// <summary>Both press Online, one after the other: the first makes the room, the second is matched into it.</summary>
+    static void SearchBoth(Game first, Game second)
+    {
+        first.Send("click Online");
+        first.Expect("^Joined a Room of 1 players.$");
+        second.Send("click Online");
+    }
+
     [Fact]
     public void MenuWithoutServerShowsThePopupAndKeepsOnlineOff_WithServerConnects_LostServerMakesSearchAskForTheConnection()
     {
@@ -56,12 +64,7 @@ public class OnlineTests
     public void OnlineMatchFromTheOnlineButtonToTheWinnersBoardOnBoth_TheMenuThenLeavesTheRoomWithoutUndoingTheResult()
     {
         using var server = new Server();
-        var (one, two) = Meet(server.Address, (a, b) =>
-        {
-            a.Send("click Online");
-            a.Expect("^Joined a Room of 1 players.$");
-            b.Send("click Online");
-        });
+        var (one, two) = Meet(server.Address, SearchBoth);
         using (one) using (two)
         {
             // The challenge: Player One rests short of the line, Player Two crosses it and loses.
@@ -97,12 +100,7 @@ public class OnlineTests
     public void OnlyTheMastersCopyOfAMarbleInThePocketCounts_OnceOnBoth()
     {
         using var server = new Server();
-        var (one, two) = Meet(server.Address, (a, b) =>
-        {
-            a.Send("click Online");
-            a.Expect("^Joined a Room of 1 players.$");
-            b.Send("click Online");
-        });
+        var (one, two) = Meet(server.Address, SearchBoth);
         using (one) using (two)
         {
             one.Send("drag Default(Clone) 0 -300");
