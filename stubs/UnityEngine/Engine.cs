@@ -302,7 +302,7 @@ namespace UnityEngine
                 invokes.Remove(inv);
                 if (!inv.target.destroyed) Call(inv.target, inv.method);
             }
-            foreach (var mb in live.Concat(objects.SelectMany(o => o.components).OfType<MonoBehaviour>()).Distinct().ToArray())
+            foreach (var mb in objects.SelectMany(o => o.components).OfType<MonoBehaviour>().ToArray())
                 foreach (var c in mb.coroutines.ToArray())
                 {
                     if (c.done || mb.destroyed) { mb.coroutines.Remove(c); continue; }
