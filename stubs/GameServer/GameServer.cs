@@ -50,10 +50,7 @@ static class GameServer
                 break;
             case "create":
                 if (client.Room != null) { Fail(client, "createFailed", NotAllowed, "Operation not allowed in current state"); break; }
-                string name = (string)m["name"];
-                if (string.IsNullOrEmpty(name)) name = Guid.NewGuid().ToString();
-                if (rooms.ContainsKey(Key((string)m["ver"], name))) { Fail(client, "createFailed", GameIdAlreadyExists, "A game with the specified id already exist."); break; }
-                Join(client, Create(m, name), true);
+                CreateAndJoin(client, m);
                 break;
             case "join":
                 if (client.Room != null) { Fail(client, "joinFailed", NotAllowed, "Operation not allowed in current state"); break; }
@@ -67,11 +64,8 @@ static class GameServer
                 int expectedMax = (int)m["expectedMax"];
                 var open = rooms.Values.FirstOrDefault(r => r.Version == (string)m["ver"] && r.Lobby == (string)m["lobby"]
                     && r.Open && r.Visible && !r.IsFull && (expectedMax == 0 || r.Max == expectedMax));
-                if (open != null) { Join(client, open, false); break; }
-                string wanted = (string)m["name"];
-                if (string.IsNullOrEmpty(wanted)) wanted = Guid.NewGuid().ToString();
-                if (rooms.ContainsKey(Key((string)m["ver"], wanted))) { Fail(client, "createFailed", GameIdAlreadyExists, "A game with the specified id already exist."); break; }
-                Join(client, Create(m, wanted), true);
+                if (open != null) Join(client, open, false);
+                else CreateAndJoin(client, m);
                 break;
             case "leave":
                 Leave(client);
@@ -96,6 +90,15 @@ static class GameServer
     }
 
     static string Key(string version, string name) => version + "\n" + name;
+
+    /// <summary>Makes the room the message names (a fresh name when none) and puts the client in it; a taken name fails.</summary>
+    static void CreateAndJoin(Client client, JsonObject m)
+    {
+        string name = (string)m["name"];
+        if (string.IsNullOrEmpty(name)) name = Guid.NewGuid().ToString();
+        if (rooms.ContainsKey(Key((string)m["ver"], name))) Fail(client, "createFailed", GameIdAlreadyExists, "A game with the specified id already exist.");
+        else Join(client, Create(m, name), true);
+    }
 
     static Room Create(JsonObject m, string name)
     {
