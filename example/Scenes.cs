@@ -252,24 +252,26 @@ static class Scenes
     static void Level()
     {
         Persistent();
-        var challengeView = View("ChallengeView", new Vector3(0, 1.5f, 1.8f), 30);
+        var challengeView = View("ChallengeView", new Vector3(0, 1.5f, 9.8f), 30);
         var loopView = View("LoopView", new Vector3(0, 1.6f, -3f), 30);
         var targetView = View("TargetView", new Vector3(0, 2.6f, -6f), 50);
         var cam = MainCamera(challengeView);
         var camera = Add<CameraBehaviour>(cam.gameObject, ("Time", new[] { 0.8f, 0.8f, 0.6f }),
             ("EaseType", new[] { LeanTweenType.easeInOutQuad, LeanTweenType.easeInOutQuad, LeanTweenType.easeOutQuad }));
 
-        var ground = Obj("Ground", null, new Vector3(0, -0.5f, -8f));
+        // The challenge spawns 4 m before its line and 17 m before the pocket: its strongest throw, straight
+        // or aimed, rests within 14.5 m, short of the pocket and on the ground.
+        var ground = Obj("Ground", null, new Vector3(0, -0.5f, -6f));
         ground.layer = Ground;
-        ground.AddComponent<BoxCollider>().size = new Vector3(12, 1, 30);
-        var boundary = Obj("Boundary", null, new Vector3(0, 0, -4f)).transform;
+        ground.AddComponent<BoxCollider>().size = new Vector3(20, 1, 36);
+        var boundary = Obj("Boundary", null, new Vector3(0, 0, 4f)).transform;
         var loopBoundary = Obj("LoopBoundary", null, new Vector3(0, 0, -6f)).transform;
         var pocket = Obj("Pocket", null, new Vector3(0, 0.05f, -9f));
         pocket.tag = "Pocket";
         var hole = pocket.AddComponent<BoxCollider>();
         hole.isTrigger = true; hole.size = new Vector3(0.5f, 0.3f, 0.5f);
         Add<Hole>(pocket);
-        var challengeSpawn = Obj("ChallengeSpawn", null, new Vector3(0, 0.6f, 0)).transform;
+        var challengeSpawn = Obj("ChallengeSpawn", null, new Vector3(0, 0.6f, 8f)).transform;
         var loopSpawn = Obj("LoopSpawn", null, new Vector3(0, 0.6f, -5f)).transform;
         challengeSpawn.rotation = loopSpawn.rotation = Quaternion.Euler(0, 180, 0);
         var holder = Obj("Marbles").transform;

@@ -33,7 +33,7 @@ public class MenuAndTutorialTests
         using var game = new Game();
         game.Send("click Tutorial");
         game.Expect("^Message: Drag the Marble$");
-        game.Send("drag Marble(Clone) 0 -300");
+        game.Send("drag Marble(Clone) 0 -450");
         game.Expect("^Message: Try again | Don't cross the Border$");
         game.Expect(@"^Distance: -\d");
         game.Expect("^Message: Drag the Marble$");
@@ -66,7 +66,7 @@ public class MenuAndTutorialTests
         game.Send("drag Marble(Clone) 200 -20", "wait 1");
         game.Expect("^Message: Release to Throw");
         game.Expect("^Message: Drag the Marble$");
-        Assert.Equal((0f, 0.6f, 0f), game.Look().Select(m => (m.x, m.y, m.z)).Single());
+        Assert.Equal((0f, 0.6f, 8f), game.Look().Select(m => (m.x, m.y, m.z)).Single());
         game.Send("drag Marble(Clone) 0 -200");
         game.Expect(@"^Message: Nice!");
         game.Send("wait 4", "click Size4");
