@@ -346,7 +346,7 @@ static class Scenes
             ("boundary_Challenge", boundary), ("boundary_Loop", loopBoundary), ("holeTransform", pocket.transform),
             ("distanceText", distanceText), ("bettingPopup", botSizes.gameObject), ("validMarbleSkins", skins), ("cam", cam),
             ("arrowIndicator", arrowIndicator), ("scoreCount_P1", score[0]), ("scoreCount_BOT", score[1]),
-            ("turnInterval", 2.5f), ("turnDuration", 10f), ("maxTurnTime", 4f), ("trajectory", trajectory),
+            ("turnInterval", 4f), ("turnDuration", 10f), ("maxTurnTime", 5f), ("trajectory", trajectory),
             ("challengeMin", new Vector3(-0.3f, 0, -3.6f)), ("challengeMax", new Vector3(0.3f, 0, -4.3f)),
             ("flockMin", new Vector3(-0.2f, 0, -4.0f)), ("flockMax", new Vector3(0.2f, 0, -4.6f)),
             ("gameplay_Target", targetView), ("practiceMarble", botPractice), ("marbleMask", (LayerMask)(1 << Marbles)),

@@ -64,4 +64,17 @@ public class BotMatchTests
         Assert.DoesNotContain("Distance:", game.Output);
         game.AssertNoException();
     }
+
+    /// <summary>The player's strongest throw, still rolling when the BOT's pause ends, is the player's: past the line, the BOT wins the challenge.</summary>
+    [Fact]
+    public void PlayerThrowPastTheLine_GivesTheBotTheChallengeAndTheSize()
+    {
+        using var game = new Game(seed: 21);
+        game.Send("click Bot", "await Your Turn", "drag Marble(Clone) 0 -450");
+        game.Expect(@"^Distance: -\d");
+        game.Expect("^Message: Size Selected: [468]$");
+        game.Expect("^Message: BOT's Turn$");
+        Assert.DoesNotContain("You Win Challenge", game.Output);
+        game.AssertNoException();
+    }
 }
