@@ -88,14 +88,14 @@ public class Challenging : MonoBehaviour
         GameplayManager.Instance.OnTurnSkip.RemoveListener(OnTurnExecute);
 
         foreach (var item in scoreCanvases) {
-            item.hideFlags = HideFlags.HideAndDontSave;
+            item.hideFlags = HideFlags.HideInHierarchy;
             item.SetActive(false);
         }
     }
     private void OnTurnSkipInChallenge()
     {
-        // Setting zero ends the turns and queues End; the End invoked below runs earlier, so
-        // OnChallengeEnd fires twice.
+        // Setting zero ends the turns and queues End; the End invoked below runs earlier and
+        // cancels the rest, so OnChallengeEnd fires once.
         TurnsLeft = 0;
         marbleInHand.gameObject.SetActive(false);
 
@@ -148,7 +148,10 @@ public class Challenging : MonoBehaviour
             Invoke(nameof(End), intervalBetweenEachTurn / 2f);
         }
     }
-    private void End() { OnChallengeEnd.Invoke(); }
+    /// <summary>
+    /// The first End cancels any other queued End and a pending turn, so the round ends once.
+    /// </summary>
+    private void End() { CancelInvoke(nameof(End)); StopAllCoroutines(); OnChallengeEnd.Invoke(); }
 
     IEnumerator StartSpawnNextMarble()
     {

@@ -55,8 +55,9 @@ public class GameplayManager : MonoBehaviour
                     Vibrate();
                     UIAssets.UI.WriteMessage("Turn of Player 1");
                     UIAssets.UI.Border_P1.gameObject.SetActive(true);
-                    // A new countdown replaces the handle without stopping an earlier one, so
-                    // setting Playing twice leaves two timers that can both fire OnTurnSkip.
+                    // An earlier countdown is stopped first, so only one timer can fire OnTurnSkip.
+                    if (co_P1 != null)
+                        StopCoroutine(co_P1);
                     co_P1 = StartCoroutine(Countdown(UIAssets.UI.Border_P1));
                     // The active panel grows to full size while the other shrinks to 0.725, over
                     // 0.325 s.
@@ -85,6 +86,8 @@ public class GameplayManager : MonoBehaviour
                     Vibrate();
                     UIAssets.UI.WriteMessage("Turn of Player 2");
                     UIAssets.UI.Border_P2.gameObject.SetActive(true);
+                    if (co_P2 != null)
+                        StopCoroutine(co_P2);
                     co_P2 = StartCoroutine(Countdown(UIAssets.UI.Border_P2));
                     LeanTween.scale(UIAssets.UI.UI_P1, 0.725f * Vector3.one, 0.325f).setEase(LeanTweenType.easeInOutBack);
                     LeanTween.scale(UIAssets.UI.UI_P2, Vector3.one, 0.325f).setEase(LeanTweenType.easeInOutBack);
@@ -118,9 +121,8 @@ public class GameplayManager : MonoBehaviour
 
     private void Start()
     {
-        // Forces local mode after IsOnline was already captured in the constructor, so IsOnline
-        // keeps its earlier value.
-        if (GameManager.Mode != GameMode.PlayingLocally)
+        // Forces local mode unless the match is online, as IsOnline captured in the constructor.
+        if (!IsOnline && GameManager.Mode != GameMode.PlayingLocally)
             GameManager.Mode = GameMode.PlayingLocally;
     }
 
@@ -200,9 +202,10 @@ public class GameplayManager : MonoBehaviour
             timer.fillAmount = 1.0f - t / singleTurnDuration;
             yield return null;
         }
-        OnTurnSkip.Invoke();
-        // Clears both handles, because one coroutine cannot tell which player it belongs to.
+        // Clears both handles, because one coroutine cannot tell which player it belongs to; this
+        // comes before the skip, so a countdown that its listeners start keeps its handle.
         co_P1 = co_P2 = null;
+        OnTurnSkip.Invoke();
     }
     public void SetPause(bool value) => Time.timeScale = value ? 0.0f : 1.0f;
     public void SetSpawner(Transform transform) => DynamicSpawnPoint.SetPositionAndRotation(transform.position, transform.rotation);

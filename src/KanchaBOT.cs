@@ -452,7 +452,7 @@ public class KanchaBOT : MonoBehaviour {
         if (latestFlock) {
             Destroy(latestFlock.gameObject);
         }
-        latestFlock = Instantiate(flock, spawnTransform_Loop.position, Quaternion.Euler(90f, spawnTransform_Loop.rotation.y, 0f), marblesTransfrom).GetComponent<Flock>();
+        latestFlock = Instantiate(flock, spawnTransform_Loop.position, Quaternion.Euler(90f, spawnTransform_Loop.eulerAngles.y, 0f), marblesTransfrom).GetComponent<Flock>();
         latestFlock.Size = size;
         latestFlock.OnLaunch += OnTurnExecute;
         return latestFlock.GetFlock;
@@ -539,8 +539,10 @@ public class KanchaBOT : MonoBehaviour {
                 break;
             }
             case Round.TargetAssignment: {
-                // A skipped assignment falls back to the first marble in the list.
-                SetTarget_Loop(everyMarbleInField[0]);
+                // A skipped assignment falls back to the first marble still in play, and ends
+                // the player's assigning.
+                isAssigning = false;
+                SetTarget_Loop(everyMarbleInField.Find(mr => mr.isActiveAndEnabled));
                 break;
             }
             case Round.TargetPractice: {
@@ -552,9 +554,6 @@ public class KanchaBOT : MonoBehaviour {
     }
     
     public void CountScore() {
-        // Each scored marble shrinks the flock. At zero, the CurrentFlockSize setter ends the
-        // game.
-        CurrentFlockSize--;
         if (marblesOwner_Loop == Contestant.One) {
             score_P1++;
             scoreCount_P1.text = "x " + score_P1.ToString();
@@ -569,6 +568,9 @@ public class KanchaBOT : MonoBehaviour {
             transformBOT.localScale = Vector3.one * 0.5f;
             transformBOT.LeanScale(Vector3.one, 0.37f).setEase(LeanTweenType.easeInOutBack);
         }
+        // Each scored marble shrinks the flock, after its point is counted. At zero, the
+        // CurrentFlockSize setter ends the game.
+        CurrentFlockSize--;
     }
 
     private void OnHit() {

@@ -289,7 +289,8 @@ public class KanchaLoop : MonoBehaviour
         if (SessionStatusInt == 1 && !arrow.activeSelf) // This will be executed during assignment of target selection, when 1 players selects any marble and other skips his/her turn
         {
             arrow.SetActive(true);
-            if (disownedMarbles.Count > 0) SetUpTarget(disownedMarbles[0]);
+            // SetUpTarget advances the round itself, so the advance below is not run again.
+            if (disownedMarbles.Count > 0) { SetUpTarget(disownedMarbles[0]); return; }
             else OnEnd.Invoke();
         }
         else if (SessionStatusInt == 0) // this is executed to handle flocking/flock throwing phase. All players must Idle, but their statuses get updated during OnTurnSkipped() 

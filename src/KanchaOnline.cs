@@ -223,8 +223,8 @@ public class KanchaOnline : MonoBehaviourPunCallbacks
             // FlockThrow, TargetAssignment, TargetPractice and then wraps. With 3 rounds per cycle
             // against 2 players, the player who starts alternates from cycle to cycle.
             RoundStatusInt = _roundsOccured;
-            // The player who lost the challenge throws on even round counts. A challengeWinner of
-            // One therefore hands round 0 to Player Two.
+            // The player who won the challenge throws on even round counts, as in the local and BOT
+            // games. A challengeWinner of One therefore hands round 0 to Player One.
             bool youLost = challengeWinner == Contestant.One;
 
             if (value % 2 == 0)
@@ -840,10 +840,6 @@ public class KanchaOnline : MonoBehaviourPunCallbacks
     [PunRPC]
     public void CountScore()
     {
-        // Each pocketed marble costs a flock marble. Reaching zero ends the game through the
-        // CurrentFlockSize setter.
-        CurrentFlockSize--;
-
         if(marblesOwner == Contestant.One)
         {
             score_P1 ++;
@@ -862,6 +858,10 @@ public class KanchaOnline : MonoBehaviourPunCallbacks
             parent.localScale = Vector3.one * 0.5f;
             parent.LeanScale(Vector3.one, 0.37f).setEase(LeanTweenType.easeInOutBack);
         }
+
+        // Each pocketed marble costs a flock marble, after its point is counted. Reaching zero
+        // ends the game through the CurrentFlockSize setter.
+        CurrentFlockSize--;
     }
 
     [PunRPC]

@@ -177,7 +177,7 @@ public class KanchaTutorial : MonoBehaviour
 
     public void MakeFlock(int size)
     {
-        currentFlock = Instantiate(flockPrefab, spawn_Loop.position, Quaternion.Euler(90f, spawn_Loop.rotation.y, 0f), marbleHolder).GetComponent<Flock>();
+        currentFlock = Instantiate(flockPrefab, spawn_Loop.position, Quaternion.Euler(90f, spawn_Loop.eulerAngles.y, 0f), marbleHolder).GetComponent<Flock>();
         currentFlock.Size = size;
         currentFlock.Enable = true;
 

@@ -456,12 +456,12 @@ public class Marble : MonoBehaviourPun, IComparable<Marble>
     }
 
     /// <summary>
-    /// Returns the marble to a grabbable state as a trigger without gravity. It does not turn the
-    /// component back on after resting disabled it.
+    /// Returns the marble to a grabbable state as a trigger without gravity, with the component and
+    /// collider that resting disabled turned back on.
     /// </summary>
     public void ResetM()
     {
-        Enable = self.Collider.isTrigger = true;
+        enabled = Enable = self.Collider.enabled = self.Collider.isTrigger = true;
         self.Rigidbody.useGravity = isResting = false;
     }
 }

@@ -9,7 +9,7 @@ public abstract class Singleton<T> : MonoBehaviour where T : Component
         {
             // While several objects are found, _instance stays null, so the search and warning
             // repeat on every access.
-            if (_instance is null)
+            if (_instance == null)
             {
                 T[] objs = FindObjectsOfType<T>();
                 
@@ -21,7 +21,7 @@ public abstract class Singleton<T> : MonoBehaviour where T : Component
                 {
                     Debug.LogWarning("More than one " + typeof(T).Name + " was found in the scene.");
                 }
-                else if (_instance is null)
+                else if (_instance == null)
                 {
                     // If no object is found, a hidden, unsaved GameObject hosting T is created.
                     GameObject s = new GameObject();

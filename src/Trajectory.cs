@@ -44,10 +44,10 @@ public class Trajectory : MonoBehaviourPun
     {
         get
         {
-            // Uses half of the standard time-to-fall formula. For example, with Direction.y 0,
-            // height 2 and gravity 9.81, this gives about 3.13.
+            // The standard time-to-fall formula. For example, with Direction.y 0, height 2 and
+            // gravity 9.81, this gives about 0.64.
             var totalTime = (Direction.y + Mathf.Sqrt(Direction.y * Direction.y + 2 * gravity * (RequiredTransform.position.y)))
-             / 2;
+             / gravity;
             var time = totalTime / Resolution;
             for (int i = 0; i < Resolution + 1; i++)
             {

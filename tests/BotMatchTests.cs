@@ -46,9 +46,12 @@ public class BotMatchTests
         game.AssertNoException();
     }
 
-    /// <summary>A timeout gives the BOT the challenge and it picks the size itself; its miss passes the next flock to the player.</summary>
+    /// <summary>
+    /// A timeout gives the BOT the challenge and it picks the size itself; a timed-out assignment picks the target,
+    /// and a later tap does not pick another and skip the BOT's try; its miss passes the next flock to the player.
+    /// </summary>
     [Fact]
-    public void TimeoutGivesTheBotTheChallengeAndTheSize_ItsMissPassesTheRound()
+    public void TimeoutGivesTheBotTheChallengeAndTheSize_ATimedOutAssignmentTakesNoLaterTap_ItsMissPassesTheRound()
     {
         using var game = new Game(seed: 3);
         game.Send("click Bot");
@@ -56,9 +59,9 @@ public class BotMatchTests
         game.Expect("^Message: Size Selected: [468]$", 20);
         game.Expect("^Message: BOT's Turn$");
         game.Expect("^Message: Your Turn \\| Assign a Target$");
-        game.Send("wait 1", "tap Marble(Clone)");
-        game.Expect("^Message: BOT's Turn \\| Trying to Hit the Target$");
-        game.Expect("^Message: Missed!$");
+        game.Send("await Trying to Hit", "tap Marble(Clone)");
+        game.Expect("^Message: BOT's Turn \\| Trying to Hit the Target$", 20);
+        Assert.Equal("Message: Missed!", game.Expect("^Message: .*$").Value);
         game.Expect("^Message: Your Turn$");
         Assert.DoesNotContain("You Win Challenge", game.Output);
         Assert.DoesNotContain("Distance:", game.Output);

@@ -65,12 +65,13 @@ public class LocalMatchTests
     }
 
     [Fact]
-    public void AHitWinsForTheFlocksOwner_AnEmptyFlockWithEqualPocketsGoesToPlayer2()
+    public void AHitWinsForTheFlocksOwner_AfterATimedOutAssignment_AnEmptyFlockWithEqualPocketsGoesToPlayer2()
     {
         using var hit = new Game();
         using var tie = new Game();
         hit.Send(ChallengeThenSize4);
-        hit.Send("await Turn of Player 1", "wait 2", "drag Marble(Clone) 0 -140", "await Assign a Target", "tap Marble(Clone)", "await Hit the Target");
+        // Player 2 lets the assignment time out: a target is picked and the practice that follows stays.
+        hit.Send("await Turn of Player 1", "wait 2", "drag Marble(Clone) 0 -140", "await Assign a Target", "await Hit the Target", "wait 2");
         tie.Send(ChallengeThenSize4);
         tie.Send("await Turn of Player 1", "wait 2", "drag Marble(Clone) 0 -250", "await Assign a Target", "tap Marble(Clone)",
             "await Hit the Target", "drag Marble(Clone) 300 -100", "await Missed", "await Turn of Player 2", "wait 2", "drag Marble(Clone) 0 -260");

@@ -37,6 +37,27 @@ public class OnlineTests
         second.Send("click Online");
     }
 
+    /// <summary>
+    /// The challenge (Player One rests short of the line, Player Two crosses it and loses), Size4, Player One's flock
+    /// drag and the score it gives, Player Two's tap on a target; the practice marble's screen point.
+    /// </summary>
+    static string ToPlayerOnesPractice(Game one, Game two, string flockDrag, string score)
+    {
+        one.Send("drag Default(Clone) 0 -200");
+        foreach (var g in new[] { one, two }) g.Expect(@"^Distance: 0\.\d\d$");
+        two.Send("await Your Turn", "drag Default(Clone) 0 -300");
+        foreach (var g in new[] { one, two }) { g.Expect(@"^Distance: -\d"); g.Expect("^Message: Player One Wins Challenge$"); }
+        one.Send("wait 1", "click Size4");
+        one.Expect("^Message: Your Turn$");
+        one.Send("wait 1", "drag Default(Clone) " + flockDrag);
+        foreach (var g in new[] { one, two }) g.Expect(score);
+        two.Send("await Your Turn", "wait 1", "tap Default(Clone)");
+        one.Expect("^Message: Your Turn$");
+        one.Send("wait 1", "look");
+        var at = one.Expect(@"^Marble \S+ at \(0\.00, 0\.60, -5\.00\) on screen \((\d+), (\d+)\)");
+        return $"{at.Groups[1]},{at.Groups[2]}";
+    }
+
     [Fact]
     public void MenuWithoutServerShowsThePopupAndKeepsOnlineOff_WithServerConnects_LostServerMakesSearchAskForTheConnection()
     {
@@ -67,23 +88,10 @@ public class OnlineTests
         var (one, two) = Meet(server.Address, SearchBoth);
         using (one) using (two)
         {
-            // The challenge: Player One rests short of the line, Player Two crosses it and loses.
-            one.Send("drag Default(Clone) 0 -200");
-            foreach (var g in new[] { one, two }) g.Expect(@"^Distance: 0\.\d\d$");
-            two.Send("await Your Turn", "drag Default(Clone) 0 -300");
-            foreach (var g in new[] { one, two }) { g.Expect(@"^Distance: -\d"); g.Expect("^Message: Player One Wins Challenge$"); }
-            one.Send("wait 1", "click Size4");
             // The rounds: Player One throws the flock, Player Two picks the target, Player One hits it.
-            one.Expect("^Message: Your Turn$");
-            one.Send("wait 1", "drag Default(Clone) 0 -260");
-            foreach (var g in new[] { one, two }) g.Expect(@"^ScoreP1: x [1-4]$");
-            two.Send("await Your Turn", "wait 1", "tap Default(Clone)");
-            one.Expect("^Message: Your Turn$");
-            one.Send("wait 1");
+            var practice = ToPlayerOnesPractice(one, two, "0 -260", @"^ScoreP1: x [1-4]$");
             var target = one.Look().Single(m => m.tag == "Target");
-            one.Send("look");
-            var at = one.Expect(@"^Marble \S+ at \(0\.00, 0\.60, -5\.00\) on screen \((\d+), (\d+)\)");
-            one.Send(Aim.Drag($"{at.Groups[1]},{at.Groups[2]}", 0, -5, target.x, target.z));
+            one.Send(Aim.Drag(practice, 0, -5, target.x, target.z));
             foreach (var g in new[] { one, two }) { g.Expect("^Message: It's a HIT!$"); g.Expect("^NameWinner: Player One$"); }
             one.Send("click BoardMenu");
             one.Expect("^Scene: Main Menu$");
@@ -118,6 +126,23 @@ public class OnlineTests
             Assert.True(pocketed > 0);
             foreach (var g in new[] { one, two })
                 Assert.Equal($"{pocketed} x", Regex.Matches(g.Output, @"ScoreP2: (.*)").Last().Groups[1].Value);
+            one.AssertNoException();
+            two.AssertNoException();
+        }
+    }
+
+    /// <summary>Player One pockets two and misses; Player Two pockets the two left: the last pocket counts before the empty flock decides.</summary>
+    [Fact]
+    public void AnEmptyFlockWithEqualPocketsGoesToPlayerTwo()
+    {
+        using var server = new Server();
+        var (one, two) = Meet(server.Address, SearchBoth);
+        using (one) using (two)
+        {
+            one.Send($"drag {ToPlayerOnesPractice(one, two, "0 -250", "^ScoreP1: x 2$")} 300 -100");
+            two.Expect("^Message: Missed!$");
+            two.Send("await Your Turn", "wait 1", "drag Default(Clone) 0 -260");
+            foreach (var g in new[] { one, two }) { g.Expect("^ScoreP2: 2 x$"); g.Expect("^NameWinner: Player Two$"); }
             one.AssertNoException();
             two.AssertNoException();
         }

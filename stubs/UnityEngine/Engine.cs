@@ -135,7 +135,8 @@ namespace UnityEngine
 
         internal static void Schedule(MonoBehaviour target, string method, float delay) =>
             invokes.Add((target, method, Time.time + delay));
-        internal static void Unschedule(MonoBehaviour target) => invokes.RemoveAll(i => i.target == target);
+        internal static void Unschedule(MonoBehaviour target, string method = null) =>
+            invokes.RemoveAll(i => i.target == target && (method == null || i.method == method));
 
         // ---------------------------------------------------------------- destroy and clone
 
@@ -299,8 +300,8 @@ namespace UnityEngine
 
             foreach (var inv in invokes.Where(i => i.at <= Time.time).ToArray())
             {
-                invokes.Remove(inv);
-                if (!inv.target.destroyed) Call(inv.target, inv.method);
+                // One cancelled by an earlier call in this frame is no longer listed and does not run.
+                if (invokes.Remove(inv) && !inv.target.destroyed) Call(inv.target, inv.method);
             }
             foreach (var mb in objects.SelectMany(o => o.components).OfType<MonoBehaviour>().ToArray())
                 foreach (var c in mb.coroutines.ToArray())

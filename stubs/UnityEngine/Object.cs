@@ -190,6 +190,7 @@ namespace UnityEngine
         public void StopAllCoroutines() { foreach (var c in coroutines) c.done = true; coroutines.Clear(); }
         public void Invoke(string methodName, float time) => Engine.Schedule(this, methodName, time);
         public void CancelInvoke() => Engine.Unschedule(this);
+        public void CancelInvoke(string methodName) => Engine.Unschedule(this, methodName);
         public static void print(object message) => Debug.Log(message);
     }
 
