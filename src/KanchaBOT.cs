@@ -304,8 +304,9 @@ public class KanchaBOT : MonoBehaviour {
             // turn.
             UIAssets.UI.Border_P1.fillAmount = 1f - (timer / turnDuration);
             yield return null;
-        } OnTurnSkipped.Invoke();
-        coroutine_P1 = null;
+        } coroutine_P1 = null;
+        // The handle is cleared before the skip, so a countdown that its listeners start keeps it.
+        OnTurnSkipped.Invoke();
     }
     
     private void OnTurnExecute() => StartCoroutine(TurnExecuteRoutine(turnInterval, 1));

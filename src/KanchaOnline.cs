@@ -578,10 +578,11 @@ public class KanchaOnline : MonoBehaviourPunCallbacks
     [PunRPC]
     void WhenTurnSkippedRPC()
     {
-        WhenTurnSkipped.Invoke();
         // Clears the handles so a later Waiting transition does not stop a coroutine that has
-        // already finished.
+        // already finished; this comes before the skip, so a countdown that its listeners start
+        // keeps its handle.
         countdown_P2 = countdown_P1 = null;
+        WhenTurnSkipped.Invoke();
     }
 
     #endregion
